@@ -116,3 +116,37 @@ public sealed class DisplayWaiting
     /// </summary>
     [JsonPropertyName("waiting")] public bool Waiting { get; set; }
 }
+
+/// <summary>
+/// Whether a change went through, and why not when it didn't.
+/// </summary>
+public sealed class Outcome
+{
+    [JsonPropertyName("ok")] public bool Ok { get; set; }
+
+    /// <summary>Left out when it went through.</summary>
+    [JsonPropertyName("error")] public string? Error { get; set; }
+}
+
+/// <summary>
+/// One connected screen. `key` is what DisplayOnly takes to keep it on.
+/// </summary>
+public sealed class DisplayOutput
+{
+    [JsonPropertyName("key")]    public string Key { get; set; } = "";
+    [JsonPropertyName("name")]   public string Name { get; set; } = "";
+    [JsonPropertyName("active")] public bool Active { get; set; }
+
+    /// <summary>Only there for the screen at the origin, left out for the others.</summary>
+    [JsonPropertyName("main")]   public bool? Main { get; set; }
+}
+
+/// <summary>
+/// One resolution a screen lists, with its refresh rates, highest first.
+/// </summary>
+public sealed class DisplayResolution
+{
+    [JsonPropertyName("width")]  public int Width { get; set; }
+    [JsonPropertyName("height")] public int Height { get; set; }
+    [JsonPropertyName("hz")]     public List<int> Hz { get; set; } = new List<int>();
+}
