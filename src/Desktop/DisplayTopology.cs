@@ -131,6 +131,7 @@ internal static class DisplayTopology
             if (!paths.Any(p => Key(p.targetInfo.adapterId, p.targetInfo.id) == key))
             {
                 // That display is off: turn every display on first, without saving, and give Windows a moment.
+                if (List().Outputs.All(o => o.Key != key)) return new Outcome { Ok = false, Error = "That display isn't connected." };
                 EveryDisplay(save: false);
                 Thread.Sleep(1500);
             }
