@@ -86,7 +86,6 @@ static uint32_t build(uint32_t flags, PathInfo *paths, ModeInfo *modes, uint32_t
             p->source.modeIdx = p->target.modeIdx = INVALID;
             if (d[i].on)
             {
-                memset(&modes[m], 0, 2 * sizeof *modes);
                 modes[m] = (ModeInfo){ .type = 1, .id = i, .adapter = ADAPTER, .width = d[i].cur.w, .height = d[i].cur.h, .x = d[i].x, .y = d[i].y };
                 modes[m + 1] = (ModeInfo){ .type = 2, .id = i + 1, .adapter = ADAPTER };
                 p->source.modeIdx = m; p->target.modeIdx = m + 1; p->flags = 1;
