@@ -18,9 +18,9 @@ public sealed class DisplayOutputs
 public sealed class DisplayOnly
 {
     /// <summary>
-    /// Compared against DisplayInfo.Name. Without a value in the body, it stays null.
+    /// Compared against DisplayOutput.Key. Without a value in the body, it stays null.
     /// </summary>
-    [JsonPropertyName("key")] public string Key { get; set; }
+    [JsonPropertyName("key")] public string? Key { get; set; }
 }
 
 /// <summary>
