@@ -136,14 +136,14 @@ internal static class DisplayTopology
                 Thread.Sleep(1500);
             }
             Fastest();
-            var result = Alone(key!);
+            var result = Alone(key);
             if (result == -1) return new Outcome { Ok = false, Error = "That display isn't connected." };
             if (result == 0)
             {
                 Thread.Sleep(1500);            // then check that the others stayed off
                 if (Query(2, out var p2, out var m2) && (p2.Length != 1 || Key(p2[0].targetInfo.adapterId, p2[0].targetInfo.id) != key))
                 {
-                    result = Alone(key!);
+                    result = Alone(key);
                     Log.Info($"displays: the other displays came back on: one display only, again ({result})");
                 }
             }
